@@ -211,6 +211,12 @@ namespace CyberSurvivors
             return true;
         }
 
+        public bool TryReroll(int generation, int token, Random random)
+        {
+            if (!ValidOffer(generation, token) || Rerolls <= 0) return false;
+            Rerolls--; Stats.RerollsUsed++; SetOffer(GenerateOffer(random, offerSeen)); return true;
+        }
+
         public bool TryBanish(int index, int generation, int token, Random random)
         {
             if (!ValidOffer(generation, token) || Banishes <= 0 || index < 0 || index >= choices.Length) return false;
