@@ -14,9 +14,9 @@ public sealed class Host : IDisposable
     private readonly List<GameObject> world = new List<GameObject>();
     private readonly List<EnemyIdentifier> enemies = new List<EnemyIdentifier>();
 
-    public Host(string scene = "Endless")
+    public Host()
     {
-        SceneManager.LoadScene(scene);
+        SceneManager.LoadScene("Endless");
         Build();
         SceneManager.activeSceneChanged += Rebuild;
         Loader = new GameObject("BepInEx_Manager");
