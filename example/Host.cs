@@ -13,17 +13,17 @@ public sealed class Host : IDisposable
 {
     private readonly List<GameObject> world = new List<GameObject>();
     private readonly List<EnemyIdentifier> enemies = new List<EnemyIdentifier>();
+    private readonly GameObject loader;
 
     public Host()
     {
         SceneManager.LoadScene("Endless");
         Build();
         SceneManager.activeSceneChanged += Rebuild;
-        Loader = new GameObject("BepInEx_Manager");
-        Plugin = Loader.AddComponent<Plugin>();
+        loader = new GameObject("BepInEx_Manager");
+        Plugin = loader.AddComponent<Plugin>();
     }
 
-    public GameObject Loader { get; }
     public Plugin Plugin { get; }
     public NewMovement Player { get; private set; }
     public GunControl Guns { get; private set; }
@@ -145,10 +145,10 @@ public sealed class Host : IDisposable
         foreach (var message in new[] { "Update", "LateUpdate" })
         {
             foreach (var made in world.ToArray()) if (made) made.SendMessage(message);
-            Loader.SendMessage(message);
+            loader.SendMessage(message);
         }
         GUI.BeginFrame();
-        Loader.SendMessage("OnGUI");
+        loader.SendMessage("OnGUI");
     }
 
     private static void PrintScreen()
@@ -170,7 +170,7 @@ public sealed class Host : IDisposable
     public void Dispose()
     {
         SceneManager.activeSceneChanged -= Rebuild;
-        UnityEngine.Object.Destroy(Loader);
+        UnityEngine.Object.Destroy(loader);
         foreach (var made in world) UnityEngine.Object.Destroy(made);
     }
 }

@@ -20,7 +20,7 @@ public sealed class JobTests : HostTest
     private static string[] Patched() => Harmony.GetAllPatchedMethods()
         .Where(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Id)).Select(m => m.DeclaringType.Name + "." + m.Name).ToArray();
 
-    private static double[] Health(Host host) => host.Enemies.Select(e => Math.Round(e.health, 3)).ToArray();
+    private double[] Health() => Host.Enemies.Select(e => Math.Round(e.health, 3)).ToArray();
 
     [Fact]
     public void LoadingPatchesTheGameAndLogs()
@@ -180,7 +180,7 @@ public sealed class JobTests : HostTest
         Play("enter");
         Grant(UpgradeId.AirAce);
         Play("wave 3", "air", "hit 0 5", "hit 1 5 other", "hit 2 5 punch 30");
-        Assert.Equal(new[] { 4.0, 5.0, 4.0 }, Health(Host));
+        Assert.Equal(new[] { 4.0, 5.0, 4.0 }, Health());
     }
 
     [Fact]
@@ -223,7 +223,7 @@ public sealed class JobTests : HostTest
         Play("wave 2", "weapon 1", "hit 0 4");
         Assert.Contains("СМЕНА РИТМА / +25%", Play("screen"));
         Play("weapon 2", "hit 1 4");
-        Assert.Equal(new[] { 5.0, 6.0 }, Health(Host));
+        Assert.Equal(new[] { 5.0, 6.0 }, Health());
     }
 
     [Fact]

@@ -108,6 +108,8 @@ public sealed class RuleTests
         var index = run.Choices.ToList().FindIndex(id => Upgrades.Get(id).Tactical);
         var tactic = run.Choices[index];
         var levels = run.TotalLevels;
+        Assert.False(run.TryBanish(index, run.Generation, run.OfferToken, new Random(0)));
+        Assert.False(run.CanOffer(tactic));
         Assert.True(run.TryChoose(index, run.Generation, run.OfferToken, out _));
         Assert.Equal(levels, run.TotalLevels);
         Assert.False(run.TacticalActive(tactic));
