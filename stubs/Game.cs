@@ -70,7 +70,8 @@ public sealed class EnemyIdentifier : MonoBehaviour
         if (counter) counter.deadEnemies++;
     }
 
-    private void OnEnable() { dead = health <= 0f; }
+    // The plugin's patch forgets a re-enabled enemy's reward here.
+    private void OnEnable() { }
 }
 
 public sealed class GroundCheckGroup : MonoBehaviour
