@@ -85,6 +85,7 @@ public sealed class Host : IDisposable
             case "air": Player.gc.onGround = false; break;
             case "ground": Player.gc.onGround = true; break;
             case "weapon": Guns.SwitchWeapon(int.Parse(words[1])); break;
+            case "dash": Player.boostCharge = Math.Max(0f, Player.boostCharge - 100f); break;
             case "key": Input.Press(Enum.Parse<KeyCode>(words[1], true)); break;
             case "click": Input.Click(new Vector2(Number(words[1]), Number(words[2]))); break;
             case "frames": for (var i = int.Parse(words[1]); i > 1; i--) { Frame(); Input.EndFrame(); } break;

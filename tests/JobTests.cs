@@ -194,6 +194,25 @@ public sealed class JobTests : HostTest
     }
 
     [Fact]
+    public void DashReserveRestoresHalvedDashesThreeTimesInItsWave()
+    {
+        Play("enter");
+        Steer(Run, r => r.Has(UpgradeId.Overdrive) && !r.Has(UpgradeId.SpareDash) && r.Choices.Contains(UpgradeId.DashReserve), (r, id) => id != UpgradeId.SpareDash);
+        Assert.True(Run.TryChoose(Run.Choices.ToList().IndexOf(UpgradeId.DashReserve), Run.Generation, Run.OfferToken, out _));
+        Play("wave 6", "hit 0 10");
+        Assert.DoesNotContain("РЕЗЕРВ РЫВКА / +", Play("screen"));
+        Play("dash", "dash");
+        var stamina = new List<float>();
+        for (var i = 1; i <= 4; i++)
+        {
+            Play("hit " + i + " 10");
+            stamina.Add(Host.Player.boostCharge);
+            if (i == 1) Assert.Contains("РЕЗЕРВ РЫВКА / +50", Play("screen"));
+        }
+        Assert.Equal(new[] { 150f, 200f, 250f, 250f }, stamina);
+    }
+
+    [Fact]
     public void ArmourCutsIncomingDamageButNotInstakills()
     {
         Play("enter");
