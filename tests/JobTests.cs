@@ -207,9 +207,9 @@ public sealed class JobTests : HostTest
         {
             Play("hit " + i + " 10");
             stamina.Add(Host.Player.boostCharge);
-            if (i == 1) Assert.Contains("РЕЗЕРВ РЫВКА / +50", Play("screen"));
         }
         Assert.Equal(new[] { 150f, 200f, 250f, 250f }, stamina);
+        Assert.Contains("РЕЗЕРВ РЫВКА / +50", Play("screen"));
     }
 
     [Fact]
