@@ -172,7 +172,7 @@ namespace CyberSurvivors
             Shuffle(cursed, random);
             cursed = cursed.OrderBy(id => avoid.Contains(id)).ToList();
             if (cursed.Count > 0 && random.NextDouble() < .5) offer.Add(cursed[0]);
-            offer.AddRange(basics.Where(id => !offer.Contains(id)).Take(3 - offer.Count));
+            offer.AddRange(basics.Where(id => !offer.Contains(id) && !evolution.Contains(id)).Take(3 - offer.Count));
             var tacticals = Upgrades.All.Where(u => u.Tactical).Select(u => u.Id).ToList();
             Shuffle(tacticals, random);
             tacticals = tacticals.OrderBy(id => avoid.Contains(id)).ToList();

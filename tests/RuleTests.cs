@@ -75,7 +75,7 @@ public sealed class RuleTests
     }
 
     [Fact]
-    public void EvolutionsComeOnlyInChestsWithAReadyRecipe()
+    public void EvolutionsComeOnlyInChestsWithAReadyRecipeAndOneAtATime()
     {
         Func<RunState, UpgradeId, bool> recipe = (r, id) => id == UpgradeId.AirAce || id == UpgradeId.OnEdge && !r.Has(id);
         var ready = Build(r => r.RecipeReady(UpgradeId.FallenAngel) && r.Choosing && !r.ChestOffer, recipe);
@@ -85,6 +85,9 @@ public sealed class RuleTests
         Assert.False(chest.CanOffer(UpgradeId.Epicenter));
         Assert.True(chest.TryChoose(0, chest.Generation, chest.OfferToken, out _));
         Assert.Equal(1, chest.EvolutionCount);
+        var both = Build(r => r.RecipeReady(UpgradeId.FallenAngel) && r.RecipeReady(UpgradeId.Epicenter) && r.ChestOffer
+            && !Upgrades.All.Any(u => RunState.IsBasic(u) && r.CanOffer(u.Id)), (r, id) => RunState.IsBasic(Upgrades.Get(id)));
+        Assert.Single(both.Choices, id => Upgrades.Get(id).Evolution);
     }
 
     [Fact]
