@@ -379,12 +379,12 @@ namespace CyberSurvivors {
         private void Choose(int index, int generation, int offerToken) {
             if (!InRun || Paused || !Application.isFocused || !inputArmed) { return; }
             if (banishMode) { Banish(index, generation, offerToken); return; }
-            Upgrade[] readyBefore = Upgrades.All.Where(u => u.Evolution && !Run.RecipeReady(u.Id) && !Run.Has(u.Id)).ToArray();
+            Upgrade[] notReadyBefore = Upgrades.All.Where(u => u.Evolution && !Run.RecipeReady(u.Id) && !Run.Has(u.Id)).ToArray();
             if (!Run.TryChoose(index, generation, offerToken, out UpgradeId id)) { return; }
             inputArmed = false; releaseFrame = Time.frameCount + 2;
             Upgrade u = Upgrades.Get(id); string name = u.Tactical ? "НА СЛЕДУЮЩУЮ ВОЛНУ" : Upgrades.LevelName(Run.Level(id));
             Notify("selected", u.Name.ToUpperInvariant() + " / " + name, 4f);
-            foreach (Upgrade evo in readyBefore.Where(e => Run.RecipeReady(e.Id))) { Notify("unlock_" + evo.Id, "РЕЦЕПТ ГОТОВ / СУНДУК: " + evo.Name, 5f); }
+            foreach (Upgrade evo in notReadyBefore.Where(e => Run.RecipeReady(e.Id))) { Notify("unlock_" + evo.Id, "РЕЦЕПТ ГОТОВ / СУНДУК: " + evo.Name, 5f); }
             Logger.LogInfo("Selected: " + id + " / " + name);
         }
 
@@ -423,12 +423,12 @@ namespace CyberSurvivors {
             if (!melee && !playerWeapon) { return default; }
             bool airborne = player.gc && !player.gc.onGround;
             bool onEdge = player.hp <= 30;
-            bool taken = (enemy.transform.position - player.transform.position).sqrMagnitude <= 64f;
-            damage *= UpgradeMath.DamageFactor(Run, Run.Has(UpgradeId.Rhythm) && playerWeapon && weapon == rhythmWeapon && Time.time < rhythmUntil, airborne, explosion, onEdge, taken, (enemy.transform.position - player.transform.position).sqrMagnitude > 400f);
+            bool close = (enemy.transform.position - player.transform.position).sqrMagnitude <= 64f;
+            damage *= UpgradeMath.DamageFactor(Run, Run.Has(UpgradeId.Rhythm) && playerWeapon && weapon == rhythmWeapon && Time.time < rhythmUntil, airborne, explosion, onEdge, close, (enemy.transform.position - player.transform.position).sqrMagnitude > 400f);
             return new DamageSnapshot {
                 Eligible = true, Melee = melee, Generation = Run.Generation,
                 Angel = airborne && onEdge && Run.Has(UpgradeId.FallenAngel),
-                Epicenter = explosion && taken && Run.Has(UpgradeId.Epicenter),
+                Epicenter = explosion && close && Run.Has(UpgradeId.Epicenter),
                 HealthBefore = enemy.health, Airborne = airborne
             };
         }
