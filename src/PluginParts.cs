@@ -158,7 +158,7 @@ namespace CyberSurvivors
                     // Pulls the diagonal cut in by thickness·(2−√2), about 0.59 per pixel of
                     // thickness, so the border has the same width on the slanted corners as on the
                     // straight sides; with thickness 2 and cut 10 the inner cut is about 8.83.
-                    var innerCut = (float)cut - thickness * (2f - Mathf.Sqrt(2f));
+                    var innerCut = cut - thickness * (2f - Mathf.Sqrt(2f));
                     pixels[y * size + x] = Inside(px - thickness, py - thickness, size - thickness * 2, innerCut) ? fill : edge;
                 }
             }
@@ -194,7 +194,7 @@ namespace CyberSurvivors
             // the theme is built.
             if (font && nativeFont || Time.unscaledTime < nextFontSearch) return;
             nextFontSearch = Time.unscaledTime + 5f;
-            var found = (Font)null;
+            Font found = null;
             try
             {
                 foreach (var candidate in Resources.FindObjectsOfTypeAll<Font>())
